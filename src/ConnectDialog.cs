@@ -9,7 +9,7 @@ class ConnectDialog : Form {
     Link link;
     public string ChosenUrl = "";
 
-    static readonly Color BG = Color.FromArgb(13, 16, 22), PANEL = Color.FromArgb(22, 27, 36),
+    internal static readonly Color BG = Color.FromArgb(13, 16, 22), PANEL = Color.FromArgb(22, 27, 36),
                           INK = Color.FromArgb(232, 237, 245), DIM = Color.FromArgb(139, 152, 171),
                           ACC = Color.FromArgb(91, 99, 211);
 

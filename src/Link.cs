@@ -145,7 +145,7 @@ class Link {
                         string sig = root.GetProperty("sig").GetString();
                         byte[] pub = Convert.FromBase64String(pubText);
                         string fp;
-                        using (var h = SHA256.Create()) fp = Convert.ToHexString(h.ComputeHash(pub)).ToLowerInvariant();
+                        using (var h = SHA256.Create()) fp = BitConverter.ToString(h.ComputeHash(pub)).Replace("-", "").ToLowerInvariant();
                         if (!string.Equals(fp, relayFingerprint, StringComparison.OrdinalIgnoreCase)) {
                             error = "Server key does not match the relay's directory record."; return false;
                         }

@@ -88,7 +88,7 @@ internal class Program {
     /// <summary>
     /// An unset or empty variable both yield the default.
     /// </summary>
-    private static string Env(string k, string d) {
+    internal static string Env(string k, string d) {
         string v = System.Environment.GetEnvironmentVariable(k);
         return string.IsNullOrEmpty(v) ? d : v;
     }
