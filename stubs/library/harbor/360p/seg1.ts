@@ -1,0 +1,1 @@
+harbor 360p segment 1

@@ -1,0 +1,1 @@
+harbor 720p segment 1

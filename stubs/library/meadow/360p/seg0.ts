@@ -1,0 +1,1 @@
+meadow 360p segment 0

@@ -1,0 +1,1 @@
+meadow 720p segment 0
