@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Text.Json;
 using System.Windows.Forms;
 
 class ClientWindow : Form {
@@ -61,10 +60,7 @@ class ClientWindow : Form {
             if (link.Login(user, pw) == "") Say("Login failed for " + user + " at " + link.Url + ".", true);
         }
 
-        try {
-            using (var doc = JsonDocument.Parse(link.Get("/api/movies?limit=" + Program.Env("FLEX_LIMIT", "20"))))
-                foreach (var m in doc.RootElement.EnumerateArray()) movies.Items.Add(m.GetProperty("id").ToString());
-        } catch {}
+        foreach (string id in Player.Movies(link, Program.Env("FLEX_LIMIT", "20"))) movies.Items.Add(id);
         if (movies.Items.Count > 0) movies.SelectedIndex = 0;
     }
 

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Text.Json;
 
 class Player {
     Link link;
@@ -83,6 +85,16 @@ class Player {
     }
 
     public Result Play(string id) { return Play(id, 0); }
+
+    // The ids of the server's newest movies, newest first; none where the list can't be read.
+    public static List<string> Movies(Link link, string limit) {
+        var ids = new List<string>();
+        try {
+            using (var doc = JsonDocument.Parse(link.Get("/api/movies?limit=" + limit)))
+                foreach (var m in doc.RootElement.EnumerateArray()) ids.Add(m.GetProperty("id").ToString());
+        } catch {}
+        return ids;
+    }
 
     public string CacheDir() { return cacheDir; }
 

@@ -54,7 +54,7 @@ internal class Program {
         }
         // A differing URL means the connection went elsewhere than baseUrl, so the actual server
         // is shown.
-        if (d.Url != baseUrl) System.Console.WriteLine("connected via relay at " + d.Url);
+        if (d.Url != Link.Normalize(baseUrl)) System.Console.WriteLine("connected via relay at " + d.Url);
 
         if (m == "status") {
             System.Console.WriteLine(d.Get("/api/status"));
@@ -66,6 +66,7 @@ internal class Program {
         }
         if (m == "play") {
             string movie = args.Length > 1 ? args[1] : "";   // empty = the newest movie
+            if (movie == "") foreach (string id in Player.Movies(d, "1")) movie = id;
             Player player = new Player(d, cacheDir);
             Player.Result r = player.Play(movie);
             System.Console.WriteLine("rung=" + r.Rung + " segments=" + r.Segments.ToString()

@@ -17,9 +17,9 @@ public class JobTests {
 
     [Fact]
     public void StatusPrintsTheServersStatus() {
-        var r = Stub.Flex("status", "FLEX_CACHE", Stub.Temp(), "FLEX_URL", stub.Url);
+        var r = Stub.Flex("status", "FLEX_CACHE", Stub.Temp(), "FLEX_URL", stub.Url.Substring("http://".Length));
         Assert.Equal(0, r.Code);
-        Assert.Contains("\"name\":\"Flex stand-in\"", r.Output);
+        Assert.StartsWith("{\"name\":\"Flex stand-in\"", r.Output);
     }
 
     [Fact]
@@ -36,6 +36,10 @@ public class JobTests {
         Assert.Equal(0, r.Code);
         Assert.Equal("rung=720p segments=3 bytes=66", r.Output.Trim());
         Assert.Equal("meadow 720p segment 2\n", File.ReadAllText(Path.Combine(cache, "meadow-720p", "0002-seg2.ts")));
+
+        r = Stub.Flex("play", "FLEX_CACHE", cache, "FLEX_URL", stub.Url);
+        Assert.Equal(0, r.Code);
+        Assert.Equal(3, Directory.GetFiles(Path.Combine(cache, "harbor-720p")).Length);
     }
 
     [Fact]
