@@ -49,14 +49,16 @@ class Ladder {
 
     static string RungName(string uri) {
         var parts = uri.Split('/');
-        if (parts.Length >= 4) return parts[parts.Length - 2];
+        if (parts.Length >= 2 && parts[parts.Length - 2] != "") return parts[parts.Length - 2];
         var f = parts[parts.Length - 1];
         int dot = f.IndexOf('.');
         return dot > 0 ? f.Substring(0, dot) : f;
     }
 
     static string Attr(string line, string key) {
-        int i = line.IndexOf(key + "=", StringComparison.OrdinalIgnoreCase);
+        int i = -1;
+        do i = line.IndexOf(key + "=", i + 1, StringComparison.OrdinalIgnoreCase);
+        while (i > 0 && line[i - 1] != ':' && line[i - 1] != ',');
         if (i < 0) return "";
         int j = i + key.Length + 1;
         string v = "";

@@ -123,9 +123,8 @@ class Link {
         error = "";
         string pinned = ReadPin(account);
         if (string.IsNullOrWhiteSpace(relayFingerprint)) {
-            // No key published and none pinned — nothing to compare. Accept.
-            if (pinned == "") return true;
-            // A key was pinned before: the server must still prove it holds that key.
+            // No key published: the server must still prove it holds the pinned key, or, with
+            // none pinned yet, its own key, which is then pinned.
             relayFingerprint = pinned;
         }
         if (pinned != "" && !string.Equals(pinned, relayFingerprint, StringComparison.OrdinalIgnoreCase)) {
@@ -146,7 +145,7 @@ class Link {
                         byte[] pub = Convert.FromBase64String(pubText);
                         string fp;
                         using (var h = SHA256.Create()) fp = BitConverter.ToString(h.ComputeHash(pub)).Replace("-", "").ToLowerInvariant();
-                        if (!string.Equals(fp, relayFingerprint, StringComparison.OrdinalIgnoreCase)) {
+                        if (relayFingerprint != "" && !string.Equals(fp, relayFingerprint, StringComparison.OrdinalIgnoreCase)) {
                             error = "Server key does not match the relay's directory record."; return false;
                         }
                         using (var rsa = RSA.Create()) {

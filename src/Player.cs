@@ -62,7 +62,8 @@ class Player {
             // playlist leaking somewhere it should not.
             if (path.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || path.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) {
                 string baseUrl = link.Url;
-                if (path.StartsWith(baseUrl, StringComparison.OrdinalIgnoreCase)) path = path.Substring(baseUrl.Length);
+                if (path.StartsWith(baseUrl + "/", StringComparison.OrdinalIgnoreCase)) path = path.Substring(baseUrl.Length);
+                else continue;
             } else if (!path.StartsWith("/")) {
                 path = "/video/" + id + "/" + pick.Name + "/" + path;
             }
@@ -73,7 +74,7 @@ class Player {
             string fname = Path.GetFileName(path);
             string outp  = Path.Combine(rungDir, r.Segments.ToString("D4") + "-" + fname);
             try { File.WriteAllBytes(outp, data); }
-            catch { continue; }
+            catch (Exception e) { r.Error = "could not write " + outp + ": " + e.Message; continue; }
 
             r.Segments++;
             r.Bytes += data.Length;

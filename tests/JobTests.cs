@@ -62,5 +62,9 @@ public class JobTests {
         r = Stub.Flex("status", env);
         Assert.Equal(2, r.Code);
         Assert.Contains("Server identity changed", r.Output);
+
+        r = Stub.Flex("status", "FLEX_CACHE", cache, "FLEX_URL", env[3], "FLEX_RELAY_URL", stub.AuthUrl, "FLEX_RELAY_ACCOUNT", "bare", "FLEX_RELAY_SECRET", "s3cret");
+        Assert.Equal(0, r.Code);
+        Assert.Matches("\nbare\t[0-9a-f]{64}$", File.ReadAllText(Path.Combine(cache, "server-pin.txt")).Trim());
     }
 }

@@ -7,20 +7,22 @@ public class LadderTests {
         + "/video/m1/360p/index.m3u8\r\n"
         + "#EXT-X-STREAM-INF:RESOLUTION=1280x720,BANDWIDTH=2500000\r\n"
         + "http://127.0.0.1:53000/video/m1/720p/index.m3u8\r\n"
+        + "#EXT-X-STREAM-INF:BANDWIDTH=1200000\r\n"
+        + "540p/index.m3u8\r\n"
         + "#EXT-X-STREAM-INF:BANDWIDTH=5000000\r\n"
         + "1080p.m3u8\r\n";
 
     [Fact]
     public void ParseReadsAttributesAndNamesEachUriForm() {
         var rungs = Ladder.Parse(Master);
-        Assert.Equal(3, rungs.Count);
+        Assert.Equal(4, rungs.Count);
         Assert.Equal(800000, rungs[0].Bandwidth);
         Assert.Equal(640, rungs[0].Width);
         Assert.Equal(360, rungs[0].Height);
         Assert.Equal("/video/m1/360p/index.m3u8", rungs[0].Url);
         Assert.Equal(2500000, rungs[1].Bandwidth);
         Assert.Equal(720, rungs[1].Height);
-        Assert.Equal(new[] { "360p", "720p", "1080p" }, rungs.ConvertAll(r => r.Name));
+        Assert.Equal(new[] { "360p", "720p", "540p", "1080p" }, rungs.ConvertAll(r => r.Name));
         Assert.Empty(Ladder.Parse(""));
     }
 

@@ -6,7 +6,8 @@ using System.Net.Sockets;
 using Xunit;
 
 // Starts the stand-in server of stubs/FlexServer on free ports over a copy of its sample library,
-// one with the relay account home/s3cret and one that asks for the login ann/pw1, and runs Flex.exe.
+// one with the relay account home/s3cret and one that asks for the login ann/pw1
+// and has the relay account bare/s3cret, published with no key, and runs Flex.exe.
 public class Stub : IDisposable {
     public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
     public readonly string Library = Path.Combine(Temp(), "library");
@@ -28,7 +29,7 @@ public class Stub : IDisposable {
             b.WaitForExit();
         }
         server = Start(Path.Combine(bin, "FlexServer.dll"), "--account home --secret s3cret", out Url);
-        authServer = Start(Path.Combine(bin, "FlexServer.dll"), "--user ann --password pw1", out AuthUrl);
+        authServer = Start(Path.Combine(bin, "FlexServer.dll"), "--user ann --password pw1 --account bare --secret s3cret --no-key", out AuthUrl);
     }
 
     Process Start(string dll, string options, out string url) {
