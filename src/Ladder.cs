@@ -11,8 +11,8 @@ class Ladder {
     }
 
     public static List<Rung> Parse(string master) {
-        var out2 = new List<Rung>();
-        if (string.IsNullOrEmpty(master)) return out2;
+        var rungs = new List<Rung>();
+        if (string.IsNullOrEmpty(master)) return rungs;
         var lines = master.Replace("\r","\n").Split('\n');
         Rung cur = null;
         foreach (var raw in lines) {
@@ -26,11 +26,11 @@ class Ladder {
             } else if (line != "" && !line.StartsWith("#") && cur != null) {
                 cur.Url  = line;
                 cur.Name = RungName(line);
-                out2.Add(cur);
+                rungs.Add(cur);
                 cur = null;
             }
         }
-        return out2;
+        return rungs;
     }
 
     // The richest rung that fits in the budget; if none fit, the leanest.
