@@ -10,13 +10,13 @@ class Link {
     static HttpClient Http = MakeHttp();
     // Separate client for relay calls — the relay can be slow over the internet, so
     // its timeout must not be the short LAN one (a 2s timeout made remote connect fail).
-    static HttpClient Net  = MakeNet();
+    static HttpClient RelayHttp = MakeRelayHttp();
     static HttpClient MakeHttp() {
         var h = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true });
         h.Timeout = TimeSpan.FromSeconds(2);
         return h;
     }
-    static HttpClient MakeNet() {
+    static HttpClient MakeRelayHttp() {
         var h = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true });
         h.Timeout = TimeSpan.FromSeconds(30);
         return h;
@@ -66,11 +66,11 @@ class Link {
         try {
             var req = new HttpRequestMessage(HttpMethod.Post, r + "/where");
             req.Content = new StringContent("{\"accountId\":\"" + Esc(account) + "\",\"secret\":\"" + Esc(secret) + "\"}", Encoding.UTF8, "application/json");
-            using (var resp = Net.Send(req)) {
+            using (var resp = RelayHttp.Send(req)) {
                 string text = resp.Content.ReadAsStringAsync().Result;
                 if (resp.StatusCode == HttpStatusCode.NotFound || resp.StatusCode == HttpStatusCode.MethodNotAllowed) {
                     using (var get = new HttpRequestMessage(HttpMethod.Get, r + "/where/" + Uri.EscapeDataString(account) + "?secret=" + Uri.EscapeDataString(secret)))
-                        using (var gr = Net.Send(get)) text = gr.Content.ReadAsStringAsync().Result;
+                        using (var gr = RelayHttp.Send(get)) text = gr.Content.ReadAsStringAsync().Result;
                 }
                 using (var doc = JsonDocument.Parse(text)) {
                     var root = doc.RootElement;
@@ -136,7 +136,7 @@ class Link {
         string nonce = Guid.NewGuid().ToString("N");
         try {
             using (var req = new HttpRequestMessage(HttpMethod.Get, endpoint + "/api/identity?nonce=" + nonce)) {
-                using (var resp = Net.Send(req)) {
+                using (var resp = RelayHttp.Send(req)) {
                     if (resp.StatusCode != HttpStatusCode.OK) { error = "Server did not answer the identity challenge."; return false; }
                     using (var doc = JsonDocument.Parse(resp.Content.ReadAsStringAsync().Result)) {
                         var root = doc.RootElement;
