@@ -1,6 +1,6 @@
 internal class Program {
     private static int Main(string[] args) {
-        string m = args.Length > 0 ? args[0] : "ui";
+        string mode = args.Length > 0 ? args[0] : "ui";
         string baseUrl = Env("FLEX_URL", Link.remembered ?? "http://127.0.0.1:53000");
         string cacheDir = Env("FLEX_CACHE",
             System.IO.Path.Combine(System.Environment.GetFolderPath(
@@ -9,44 +9,44 @@ internal class Program {
         // FLEX_CACHE later in this process sees.
         System.Environment.SetEnvironmentVariable("FLEX_CACHE", cacheDir);
 
-        if (m == "ui") return Ui(Link.remembered ?? "", cacheDir);
+        if (mode == "ui") return Ui(Link.remembered ?? "", cacheDir);
 
         // Reached only outside the UI, so an empty remembered address or empty FLEX_URL still
         // falls back to the local default here, while the UI gets the empty string.
         if (baseUrl == "") baseUrl = "http://127.0.0.1:53000";
 
-        if (m == "where") {
+        if (mode == "where") {
             System.Console.WriteLine(cacheDir);
             return 0;
         }
 
-        if (m == "resolve") {
+        if (mode == "resolve") {
             string rurl = Env("FLEX_RELAY_URL", "");
             string racc = Env("FLEX_RELAY_ACCOUNT", "");
             string rsec = Env("FLEX_RELAY_SECRET", "");
             string found = Link.ResolveViaRelay(rurl, racc, rsec);
             if (found == "") { System.Console.WriteLine("resolve: not found (" + rurl + " / " + racc + ")"); return 1; }
             System.Console.WriteLine("resolve: " + found);
-            Link d2 = new Link();
-            System.Console.WriteLine(d2.Connect(found) ? "reachable: yes" : "reachable: no");
+            Link probe = new Link();
+            System.Console.WriteLine(probe.Connect(found) ? "reachable: yes" : "reachable: no");
             // Exit code follows reachability, not the resolve itself: found but unreachable still
             // returns 1.
-            return d2.Connected ? 0 : 1;
+            return probe.Connected ? 0 : 1;
         }
 
         string relayUrl = Env("FLEX_RELAY_URL", "");
         string relayAccount = Env("FLEX_RELAY_ACCOUNT", "");
         string relaySecret = Env("FLEX_RELAY_SECRET", "");
-        Link d = new Link();
+        Link link = new Link();
         // With no relay URL set, only the direct address is tried; otherwise the relay is the
         // fallback.
-        bool meet = string.IsNullOrEmpty(relayUrl)
-            ? d.Connect(baseUrl)
-            : d.ConnectWithFallback(baseUrl, relayUrl, relayAccount, relaySecret);
+        bool connected = string.IsNullOrEmpty(relayUrl)
+            ? link.Connect(baseUrl)
+            : link.ConnectWithFallback(baseUrl, relayUrl, relayAccount, relaySecret);
         // Only retried when a remembered address exists and the failure was not an identity
         // failure, so a rejected server is not tried again under its old address.
-        if (!meet && Link.remembered != "" && !Link.IdentityFailed) meet = d.Connect(Link.remembered);
-        if (!meet) {
+        if (!connected && Link.remembered != "" && !Link.IdentityFailed) connected = link.Connect(Link.remembered);
+        if (!connected) {
             System.Console.WriteLine("not connected: " + baseUrl
                 + (string.IsNullOrEmpty(relayUrl) ? "" : " (relay: " + relayUrl + ")")
                 + (string.IsNullOrEmpty(Link.LastError) ? "" : " — " + Link.LastError));
@@ -54,20 +54,20 @@ internal class Program {
         }
         // A differing URL means the connection went elsewhere than baseUrl, so the actual server
         // is shown.
-        if (d.Url != Link.Normalize(baseUrl)) System.Console.WriteLine("connected via relay at " + d.Url);
+        if (link.Url != Link.Normalize(baseUrl)) System.Console.WriteLine("connected via relay at " + link.Url);
 
-        if (m == "status") {
-            System.Console.WriteLine(d.Get("/api/status"));
+        if (mode == "status") {
+            System.Console.WriteLine(link.Get("/api/status"));
             return 0;
         }
-        if (m == "browse") {
-            System.Console.WriteLine(d.Get("/api/movies?limit=" + Env("FLEX_LIMIT", "20")));
+        if (mode == "browse") {
+            System.Console.WriteLine(link.Get("/api/movies?limit=" + Env("FLEX_LIMIT", "20")));
             return 0;
         }
-        if (m == "play") {
+        if (mode == "play") {
             string movie = args.Length > 1 ? args[1] : "";   // empty = the newest movie
-            if (movie == "") foreach (string id in Player.Movies(d, "1")) movie = id;
-            Player player = new Player(d, cacheDir);
+            if (movie == "") foreach (string id in Player.Movies(link, "1")) movie = id;
+            Player player = new Player(link, cacheDir);
             Player.Result r = player.Play(movie);
             System.Console.WriteLine("rung=" + r.Rung + " segments=" + r.Segments.ToString()
                 + " bytes=" + r.Bytes.ToString()
@@ -77,7 +77,7 @@ internal class Program {
             return r.Segments > 0 ? 0 : 1;
         }
 
-        System.Console.WriteLine("unknown mode: " + m);
+        System.Console.WriteLine("unknown mode: " + mode);
         return 1;
     }
 
